@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace radiosTeszt
+{
+    public partial class App : Application
+    {
+    }
+}
