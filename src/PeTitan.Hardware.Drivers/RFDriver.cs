@@ -1,0 +1,345 @@
+/*
+ * RFDriver: the driver of the RF master receiver on a serial port (115200 baud, 8N1), and of the
+ * devices paired with it. The master relays every packet to the device it is addressed to.
+ *
+ * Frame, both ways:
+ *   0xA5, address, command, packet id, length, payload (length bytes), checksum
+ *   checksum: the XOR of address, command, packet id, length and the payload.
+ *   To the master the address is the receiver (0: the master itself); from the master it is the
+ *   device that sends (0: the master), and for an acknowledgement or refusal the packet's receiver.
+ *   Numbers of more than one byte are little-endian.
+ *
+ * Commands, driver -> master or device (each answered by the master with 0x06 or 0x15):
+ *   0x01 Devices   to 0; answer 0x01: address, on line (0/1) for each installed device
+ *   0x02 Version   answer 0x02: software version (2 bytes)
+ * Master -> driver:
+ *   0x06 Ack       the packet with that packet id reached its receiver
+ *   0x15 Refused   the packet with that packet id is refused: 1 device off line, 2 unknown command
+ *   0x03 Button    from a remote controller, packet id 0: the RFButton pressed
+ * Every other answer carries the packet id of the packet it answers.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+
+namespace PeTitan.Hardware.Drivers
+{
+    public class RFDriver
+    {
+        const byte StartByte = 0xA5;
+        const byte CmdDevices = 0x01, CmdVersion = 0x02, CmdButton = 0x03, CmdAck = 0x06, CmdRefused = 0x15;
+        const int AnswerTimeout = 200, Tries = 3, PollInterval = 250, SearchTimeout = 1000;
+
+        class Packet
+        {
+            public byte Address, Command, ID;
+            public byte[] Data;
+        }
+
+        readonly object sync = new object();
+        readonly Queue<Packet> queue = new Queue<Packet>();
+        readonly HashSet<byte> rawIDs = new HashSet<byte>();
+        readonly List<byte> received = new List<byte>();
+        readonly ConcurrentDictionary<byte, int> versions = new ConcurrentDictionary<byte, int>();
+        Packet current;
+        int sentAt, tries, lastPoll;
+        byte lastPacketID;
+        SerialPort port;
+        Thread thread;
+        volatile bool running;
+        volatile bool masterPresent;
+
+        public event EventHandler<TestEventArgs> TestEvent;
+        public event EventHandler<ButtonPressedEventArgs> ButtonPressed;
+
+        /// <summary>The port of the master, or null to find it among all ports.</summary>
+        public string ManualComPort { get; set; }
+
+        public bool MasterPresent { get { return masterPresent; } }
+
+        // Published lists: a list once handed out is never changed, a new one replaces it.
+        public List<byte> InstalledDevices { get; private set; } = new List<byte>();
+        public List<byte> RemoteControllers { get; private set; } = new List<byte>();
+        public List<byte> AirPressureMeters { get; private set; } = new List<byte>();
+        public List<byte> UnknownDevices { get; private set; } = new List<byte>();
+
+        public void Enable()
+        {
+            lock (sync)
+            {
+                if (running)
+                    return;
+                running = true;
+                thread = new Thread(Run) { IsBackground = true, Name = "RFDriver" };
+                thread.Start();
+            }
+        }
+
+        public void Disable()
+        {
+            Thread t;
+            lock (sync)
+            {
+                running = false;
+                t = thread;
+                thread = null;
+            }
+            if (t != null && t != Thread.CurrentThread)
+                t.Join();
+        }
+
+        public int GetSoftwareVersion(byte address)
+        {
+            int version;
+            return versions.TryGetValue(address, out version) ? version : 0;
+        }
+
+        public int GetWaitingPackets(byte address)
+        {
+            lock (sync)
+                return queue.Count(p => p.Address == address) + (current != null && current.Address == address ? 1 : 0);
+        }
+
+        public string TestSend(string receiver, string command, string parameters)
+        {
+            byte address, cmd;
+            if (!byte.TryParse(receiver.Trim(), out address))
+                return "Receiver is not a number 0-255: " + receiver;
+            if (!byte.TryParse(command.Trim(), out cmd))
+                return "Command is not a number 0-255: " + command;
+            string[] fields = parameters.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            byte[] data = new byte[fields.Length];
+            for (int i = 0; i < fields.Length; i++)
+                if (!byte.TryParse(fields[i], out data[i]))
+                    return "Params: " + fields[i] + " is not a number 0-255";
+            if (!MasterPresent)
+                return "Master not present";
+            return "PacketID: " + Send(address, cmd, data, true);
+        }
+
+        byte Send(byte address, byte command, byte[] data = null, bool raw = false)
+        {
+            lock (sync)
+            {
+                Packet packet = new Packet { Address = address, Command = command, ID = ++lastPacketID, Data = data ?? new byte[0] };
+                if (raw)
+                    rawIDs.Add(packet.ID);
+                else
+                    rawIDs.Remove(packet.ID);
+                queue.Enqueue(packet);
+                return packet.ID;
+            }
+        }
+
+        void Run()
+        {
+            while (running)
+            {
+                string[] names = ManualComPort != null ? new[] { ManualComPort } : SerialPort.GetPortNames();
+                foreach (string name in names)
+                {
+                    if (running && Open(name))
+                    {
+                        try
+                        {
+                            while (running && MasterPresent)
+                                Step();
+                        }
+                        catch (Exception ex)
+                        {
+                            OnTest("Error: " + ex.Message);
+                        }
+                        break;
+                    }
+                }
+                Close();
+                if (running && !MasterPresent)
+                    Thread.Sleep(500);
+            }
+        }
+
+        bool Open(string name)
+        {
+            try
+            {
+                port = new SerialPort(name, 115200);
+                port.Open();
+                OnTest("Port " + name + " opened");
+                lastPoll = Environment.TickCount - PollInterval;
+                int start = Environment.TickCount;
+                while (running && !MasterPresent && Environment.TickCount - start < SearchTimeout)
+                    Step();
+                if (MasterPresent)
+                {
+                    OnTest("Master found on " + name);
+                    Send(0, CmdVersion);
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                OnTest("Error on " + name + ": " + ex.Message);
+            }
+            Close();
+            return false;
+        }
+
+        void Close()
+        {
+            if (port != null)
+                port.Close();
+            port = null;
+            lock (sync)
+            {
+                queue.Clear();
+                current = null;
+                received.Clear();
+            }
+            masterPresent = false;
+            Publish(new List<byte>(), new List<byte>());
+        }
+
+        void Step()
+        {
+            int count = port.BytesToRead;
+            if (count > 0)
+            {
+                byte[] bytes = new byte[count];
+                count = port.Read(bytes, 0, count);
+                received.AddRange(bytes.Take(count));
+                Parse();
+            }
+            int now = Environment.TickCount;
+            lock (sync)
+            {
+                if (now - lastPoll >= PollInterval && !(current != null && current.Command == CmdDevices) && !queue.Any(p => p.Command == CmdDevices))
+                {
+                    lastPoll = now;
+                    Send(0, CmdDevices);
+                }
+                if (current != null && now - sentAt > AnswerTimeout)
+                {
+                    if (tries < Tries)
+                        Write(current);
+                    else
+                    {
+                        OnTest("Packet " + current.ID + " to " + current.Address + " dropped: no answer");
+                        current = null;
+                        if (MasterPresent)
+                            OnTest("Master lost");
+                        masterPresent = false;
+                    }
+                }
+                if (current == null && queue.Count > 0)
+                {
+                    current = queue.Dequeue();
+                    tries = 0;
+                    Write(current);
+                }
+            }
+            if (count == 0)
+                Thread.Sleep(2);
+        }
+
+        void Write(Packet packet)
+        {
+            byte[] frame = new byte[packet.Data.Length + 6];
+            frame[0] = StartByte;
+            frame[1] = packet.Address;
+            frame[2] = packet.Command;
+            frame[3] = packet.ID;
+            frame[4] = (byte)packet.Data.Length;
+            packet.Data.CopyTo(frame, 5);
+            for (int i = 1; i < frame.Length - 1; i++)
+                frame[frame.Length - 1] ^= frame[i];
+            port.Write(frame, 0, frame.Length);
+            sentAt = Environment.TickCount;
+            tries++;
+        }
+
+        void Parse()
+        {
+            while (received.Count > 0)
+            {
+                if (received[0] != StartByte)
+                {
+                    received.RemoveAt(0);
+                    continue;
+                }
+                if (received.Count < 6 || received.Count < received[4] + 6)
+                    return;
+                int length = received[4] + 6;
+                byte checksum = 0;
+                for (int i = 1; i < length; i++)
+                    checksum ^= received[i];
+                if (checksum != 0)
+                {
+                    received.RemoveAt(0);
+                    continue;
+                }
+                byte[] frame = received.Take(length).ToArray();
+                received.RemoveRange(0, length);
+                Handle(frame[1], frame[2], frame[3], frame.Skip(5).Take(frame[4]).ToArray());
+            }
+        }
+
+        void Handle(byte address, byte command, byte id, byte[] data)
+        {
+            masterPresent = true;
+            lock (sync)
+            {
+                if (rawIDs.Contains(id) && command != CmdButton)
+                    OnTest("Answer from " + address + " to PacketID " + id + ": command " + command + ", params: " + string.Join(" ", data));
+                if ((command == CmdAck || command == CmdRefused) && current != null && current.ID == id)
+                {
+                    if (command == CmdRefused)
+                        OnTest("Packet " + id + " to " + address + " refused: " + (data.Length > 0 && data[0] == 1 ? "device off line" : "unknown command"));
+                    current = null;
+                }
+            }
+            switch (command)
+            {
+                case CmdDevices:
+                    Devices(data);
+                    break;
+                case CmdVersion:
+                    versions[address] = data[0] | data[1] << 8;
+                    break;
+                case CmdButton:
+                    ButtonPressed?.Invoke(this, new ButtonPressedEventArgs((RFButton)data[0]));
+                    break;
+            }
+        }
+
+        void Devices(byte[] data)
+        {
+            List<byte> installed = new List<byte>(), online = new List<byte>();
+            for (int i = 0; i + 1 < data.Length; i += 2)
+            {
+                installed.Add(data[i]);
+                if (data[i + 1] != 0)
+                    online.Add(data[i]);
+            }
+            foreach (byte address in online)
+                if (!RemoteControllers.Contains(address) && !AirPressureMeters.Contains(address) && !UnknownDevices.Contains(address))
+                    Send(address, CmdVersion);
+            Publish(installed, online);
+        }
+
+        void Publish(List<byte> installed, List<byte> online)
+        {
+            InstalledDevices = installed;
+            RemoteControllers = online.Where(a => RFUtil.ByteToDeviceType(a) == RFDeviceType.RemoteController || RFUtil.ByteToDeviceType(a) == RFDeviceType.RemoteControllerComplete).ToList();
+            AirPressureMeters = online.Where(a => RFUtil.ByteToDeviceType(a) == RFDeviceType.AirPressureMeter).ToList();
+            UnknownDevices = online.Where(a => RFUtil.ByteToDeviceType(a) == RFDeviceType.Unknown).ToList();
+        }
+
+        void OnTest(string message)
+        {
+            TestEvent?.Invoke(this, new TestEventArgs(message));
+        }
+    }
+}
