@@ -12,10 +12,15 @@
  * Commands, driver -> master or device (each answered by the master with 0x06 or 0x15):
  *   0x01 Devices   to 0; answer 0x01: address, on line (0/1) for each installed device
  *   0x02 Version   answer 0x02: software version (2 bytes)
+ *   0x10 Measure   to a remote controller or air pressure meter: the period in ms (2 bytes); it sends
+ *                  0x13 every period, zero being its raw value when the measurement started
+ *   0x11 Stop      ends the measurement
+ *   0x12 Multiply  the multiplier (float, 4 bytes), kept in the device and sent in its readings
  * Master -> driver:
  *   0x06 Ack       the packet with that packet id reached its receiver
  *   0x15 Refused   the packet with that packet id is refused: 1 device off line, 2 unknown command
  *   0x03 Button    from a remote controller, packet id 0: the RFButton pressed
+ *   0x13 Reading   packet id 0: raw value (4 bytes), zero (4 bytes), multiplier (float, 4 bytes)
  * Every other answer carries the packet id of the packet it answers.
  */
 using System;
@@ -31,6 +36,7 @@ namespace PeTitan.Hardware.Drivers
     {
         const byte StartByte = 0xA5;
         const byte CmdDevices = 0x01, CmdVersion = 0x02, CmdButton = 0x03, CmdAck = 0x06, CmdRefused = 0x15;
+        const byte CmdMeasure = 0x10, CmdStop = 0x11, CmdMultiply = 0x12, CmdReading = 0x13;
         const int AnswerTimeout = 200, Tries = 3, PollInterval = 250, SearchTimeout = 1000;
 
         class Packet
@@ -44,6 +50,8 @@ namespace PeTitan.Hardware.Drivers
         readonly HashSet<byte> rawIDs = new HashSet<byte>();
         readonly List<byte> received = new List<byte>();
         readonly ConcurrentDictionary<byte, int> versions = new ConcurrentDictionary<byte, int>();
+        readonly Queue<int> readings = new Queue<int>();
+        volatile byte pedalDevice, airDevice;
         Packet current;
         int sentAt, tries, lastPoll;
         byte lastPacketID;
@@ -89,6 +97,96 @@ namespace PeTitan.Hardware.Drivers
             }
             if (t != null && t != Thread.CurrentThread)
                 t.Join();
+        }
+
+        /// <summary>The measuring period in ms, sent with the start of a measurement.</summary>
+        public uint MeasureFrequencySetting { get; set; } = 100;
+
+        /// <summary>The readings received in the last second.</summary>
+        public uint MeasureFrequency
+        {
+            get
+            {
+                lock (readings)
+                {
+                    while (readings.Count > 0 && Environment.TickCount - readings.Peek() > 1000)
+                        readings.Dequeue();
+                    return (uint)readings.Count;
+                }
+            }
+        }
+
+        public bool IsPedalPowerEnabled { get { return pedalDevice != 0; } }
+        public int PedalPowerRaw { get; private set; }
+        public int PedalPowerOffset { get; private set; }
+        public float PedalPowerMultiplier { get; private set; } = 1;
+        /// <summary>In newtons.</summary>
+        public double PedalPower { get { return (PedalPowerRaw - PedalPowerOffset) * PedalPowerMultiplier; } }
+
+        public bool IsAirPressureEnabled { get { return airDevice != 0; } }
+        public int AirPressureRaw { get; private set; }
+        public int AirPressureOffset { get; private set; }
+        public float AirPressureMultiplier { get; private set; } = 1;
+        /// <summary>In bar.</summary>
+        public double AirPressure { get { return (AirPressureRaw - AirPressureOffset) / 100.0 * AirPressureMultiplier; } }
+
+        /// <summary>The first of RemoteControllers measures.</summary>
+        public void EnablePedalPower()
+        {
+            byte device = First(RemoteControllers, "remote controller");
+            if (device == 0)
+                return;
+            DisableAirPressure();
+            DisablePedalPower();
+            pedalDevice = device;
+            Send(device, CmdMeasure, new[] { (byte)MeasureFrequencySetting, (byte)(MeasureFrequencySetting >> 8) });
+        }
+
+        public void DisablePedalPower()
+        {
+            if (pedalDevice != 0)
+                Send(pedalDevice, CmdStop);
+            pedalDevice = 0;
+        }
+
+        /// <summary>The first of AirPressureMeters measures.</summary>
+        public void EnableAirPressure()
+        {
+            byte device = First(AirPressureMeters, "air pressure meter");
+            if (device == 0)
+                return;
+            DisablePedalPower();
+            DisableAirPressure();
+            airDevice = device;
+            Send(device, CmdMeasure, new[] { (byte)MeasureFrequencySetting, (byte)(MeasureFrequencySetting >> 8) });
+        }
+
+        public void DisableAirPressure()
+        {
+            if (airDevice != 0)
+                Send(airDevice, CmdStop);
+            airDevice = 0;
+        }
+
+        public void SetPedalPowerMultiplier(float multiplier)
+        {
+            byte device = First(RemoteControllers, "remote controller");
+            if (device != 0)
+                Send(device, CmdMultiply, BitConverter.GetBytes(multiplier));
+        }
+
+        public void SetAirPressureMultiplier(float multiplier, byte address)
+        {
+            Send(address, CmdMultiply, BitConverter.GetBytes(multiplier));
+        }
+
+        /// <summary>The first device of the list, or 0 (logged) where the list is empty.</summary>
+        byte First(List<byte> devices, string what)
+        {
+            if (devices.Count > 0)
+                return devices[0];
+            OnTest("No " + what + " on line");
+            return 0;
         }
 
         public int GetSoftwareVersion(byte address)
@@ -199,6 +297,7 @@ namespace PeTitan.Hardware.Drivers
                 received.Clear();
             }
             masterPresent = false;
+            pedalDevice = airDevice = 0;
             Publish(new List<byte>(), new List<byte>());
         }
 
@@ -311,6 +410,24 @@ namespace PeTitan.Hardware.Drivers
                 case CmdButton:
                     ButtonPressed?.Invoke(this, new ButtonPressedEventArgs((RFButton)data[0]));
                     break;
+                case CmdReading:
+                    if (address == pedalDevice)
+                    {
+                        PedalPowerRaw = BitConverter.ToInt32(data, 0);
+                        PedalPowerOffset = BitConverter.ToInt32(data, 4);
+                        PedalPowerMultiplier = BitConverter.ToSingle(data, 8);
+                    }
+                    else if (address == airDevice)
+                    {
+                        AirPressureRaw = BitConverter.ToInt32(data, 0);
+                        AirPressureOffset = BitConverter.ToInt32(data, 4);
+                        AirPressureMultiplier = BitConverter.ToSingle(data, 8);
+                    }
+                    else
+                        break;
+                    lock (readings)
+                        readings.Enqueue(Environment.TickCount);
+                    break;
             }
         }
 
@@ -323,6 +440,10 @@ namespace PeTitan.Hardware.Drivers
                 if (data[i + 1] != 0)
                     online.Add(data[i]);
             }
+            if (!online.Contains(pedalDevice))
+                pedalDevice = 0;
+            if (!online.Contains(airDevice))
+                airDevice = 0;
             foreach (byte address in online)
                 if (!RemoteControllers.Contains(address) && !AirPressureMeters.Contains(address) && !UnknownDevices.Contains(address))
                     Send(address, CmdVersion);

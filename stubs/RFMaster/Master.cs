@@ -16,12 +16,22 @@ namespace RFMaster
     {
         const byte StartByte = 0xA5;
         const byte CmdDevices = 0x01, CmdVersion = 0x02, CmdButton = 0x03, CmdAck = 0x06, CmdRefused = 0x15;
+        const byte CmdMeasure = 0x10, CmdStop = 0x11, CmdMultiply = 0x12, CmdReading = 0x13;
         static readonly string[] Buttons = { "NotPressed", "Up", "Down", "Left", "Right", "OK", "Cancel", "Enter", "Power" };
-        public const string Usage = "usage: button ADDRESS NAME | offline ADDRESS | online ADDRESS";
+        public const string Usage = "usage: button ADDRESS NAME | offline ADDRESS | online ADDRESS | raw ADDRESS VALUE";
+
+        class Device
+        {
+            public int Raw = 1000, Zero;
+            public float Multiplier = 1;
+            public Timer Timer;
+        }
+
 
         readonly SerialPort port;
         readonly List<byte> installed;
         readonly HashSet<byte> offline = new HashSet<byte>();
+        readonly Dictionary<byte, Device> devices = new Dictionary<byte, Device>();
         readonly List<byte> received = new List<byte>();
         readonly Action<string> print;
         volatile bool running;
@@ -31,6 +41,8 @@ namespace RFMaster
         {
             port = new SerialPort(portName, 115200);
             installed = devices.ToList();
+            foreach (byte address in installed.Append((byte)0))
+                this.devices[address] = new Device();
             this.print = print;
         }
 
@@ -46,6 +58,9 @@ namespace RFMaster
         {
             running = false;
             thread.Join();
+            lock (devices)
+                foreach (Device device in devices.Values)
+                    device.Timer?.Dispose();
             port.Close();
         }
 
@@ -68,6 +83,9 @@ namespace RFMaster
             else if (words[0] == "online" && words.Length == 2)
                 lock (offline)
                     offline.Remove(address);
+            else if (words[0] == "raw" && words.Length == 3 && int.TryParse(words[2], out int raw))
+                lock (devices)
+                    devices[address].Raw = raw;
             else if (words[0] == "button" && words.Length == 3 && Array.IndexOf(Buttons, words[2]) >= 0 && Online(address))
                 Write(address, CmdButton, 0, (byte)Array.IndexOf(Buttons, words[2]));
             else
@@ -132,11 +150,54 @@ namespace RFMaster
                     int version = 100 + address;
                     Write(address, CmdVersion, id, (byte)version, (byte)(version >> 8));
                     break;
+                case CmdMeasure:
+                case CmdStop:
+                case CmdMultiply:
+                    if (address == 0 || address >= 192)
+                        goto default;
+                    Measure(address, command, data);
+                    break;
                 default:
                     Write(address, CmdRefused, id, 2);
                     return;
             }
             Write(address, CmdAck, id);
+        }
+
+        void Measure(byte address, byte command, byte[] data)
+        {
+            lock (devices)
+            {
+                Device device = devices[address];
+                if (command == CmdMultiply)
+                {
+                    device.Multiplier = BitConverter.ToSingle(data, 0);
+                    return;
+                }
+                device.Timer?.Dispose();
+                device.Timer = null;
+                if (command == CmdMeasure)
+                {
+                    device.Zero = device.Raw;
+                    int period = data[0] | data[1] << 8;
+                    device.Timer = new Timer(_ => Reading(address), null, period, period);
+                }
+            }
+        }
+
+        void Reading(byte address)
+        {
+            lock (devices)
+            {
+                Device device = devices[address];
+                if (!Online(address))
+                {
+                    device.Timer?.Dispose();
+                    device.Timer = null;
+                }
+                else if (device.Timer != null)
+                    Write(address, CmdReading, 0, BitConverter.GetBytes(device.Raw).Concat(BitConverter.GetBytes(device.Zero)).Concat(BitConverter.GetBytes(device.Multiplier)).ToArray());
+            }
         }
 
         static string Describe(byte command, byte[] data)
@@ -147,6 +208,12 @@ namespace RFMaster
                     return "devices?";
                 case CmdVersion:
                     return "version?";
+                case CmdMeasure:
+                    return "measure every " + (data[0] | data[1] << 8) + " ms";
+                case CmdStop:
+                    return "measure stop";
+                case CmdMultiply:
+                    return "multiplier " + BitConverter.ToSingle(data, 0);
                 default:
                     return "command " + command + " " + string.Join(" ", data);
             }
