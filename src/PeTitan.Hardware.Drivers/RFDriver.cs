@@ -16,6 +16,21 @@
  *                  0x13 every period, zero being its raw value when the measurement started
  *   0x11 Stop      ends the measurement
  *   0x12 Multiply  the multiplier (float, 4 bytes), kept in the device and sent in its readings
+ *   To the remote controller with a display (colour: RFLcdColor, font: RFLcdFont, align: RFLcdAlign,
+ *   text: ASCII); the display draws into its memory, and shows it on 0x20 or a line with refresh 1:
+ *   0x20 LcdRefresh
+ *   0x21 LcdClear
+ *   0x22 LcdPixel      x, y, colour
+ *   0x23 LcdLine       x1, y1, x2, y2, colour, refresh (0/1)
+ *   0x24 LcdBar        x1, y1, x2, y2, colour1, colour2
+ *   0x25 LcdRectangle  x1, y1, x2, y2, colour
+ *   0x26 LcdText       x, y, font, text
+ *   0x27 LcdTextBar    x1, y1, x2, font, align, text
+ *   Programming, to any device (the file's bytes as they are; the device's boot loader reads them):
+ *   0x30 ProgStart     length (4 bytes)
+ *   0x31 ProgData      offset (4 bytes), up to 64 bytes of the file
+ *   0x32 ProgEnd       checksum (4 bytes: the sum of the file's bytes); answer 0x32: 1 length and
+ *                      checksum match, 0 they do not
  * Master -> driver:
  *   0x06 Ack       the packet with that packet id reached its receiver
  *   0x15 Refused   the packet with that packet id is refused: 1 device off line, 2 unknown command
@@ -28,6 +43,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace PeTitan.Hardware.Drivers
@@ -37,6 +53,8 @@ namespace PeTitan.Hardware.Drivers
         const byte StartByte = 0xA5;
         const byte CmdDevices = 0x01, CmdVersion = 0x02, CmdButton = 0x03, CmdAck = 0x06, CmdRefused = 0x15;
         const byte CmdMeasure = 0x10, CmdStop = 0x11, CmdMultiply = 0x12, CmdReading = 0x13;
+        const byte CmdLcdRefresh = 0x20, CmdLcdClear = 0x21, CmdLcdPixel = 0x22, CmdLcdLine = 0x23, CmdLcdBar = 0x24, CmdLcdRectangle = 0x25, CmdLcdText = 0x26, CmdLcdTextBar = 0x27;
+        const byte CmdProgStart = 0x30, CmdProgData = 0x31, CmdProgEnd = 0x32;
         const int AnswerTimeout = 200, Tries = 3, PollInterval = 250, SearchTimeout = 1000;
 
         class Packet
@@ -178,6 +196,74 @@ namespace PeTitan.Hardware.Drivers
         public void SetAirPressureMultiplier(float multiplier, byte address)
         {
             Send(address, CmdMultiply, BitConverter.GetBytes(multiplier));
+        }
+
+        public void LcdRefresh()
+        {
+            Lcd(CmdLcdRefresh);
+        }
+
+        public void LcdClear()
+        {
+            Lcd(CmdLcdClear);
+        }
+
+        public void LcdPixel(byte x, byte y, RFLcdColor color)
+        {
+            Lcd(CmdLcdPixel, x, y, (byte)color);
+        }
+
+        public void LcdLine(byte x1, byte y1, byte x2, byte y2, RFLcdColor color, bool refresh = false)
+        {
+            Lcd(CmdLcdLine, x1, y1, x2, y2, (byte)color, (byte)(refresh ? 1 : 0));
+        }
+
+        public void LcdBar(byte x1, byte y1, byte x2, byte y2, RFLcdColor color1, RFLcdColor color2)
+        {
+            Lcd(CmdLcdBar, x1, y1, x2, y2, (byte)color1, (byte)color2);
+        }
+
+        public void LcdRectangle(byte x1, byte y1, byte x2, byte y2, RFLcdColor color)
+        {
+            Lcd(CmdLcdRectangle, x1, y1, x2, y2, (byte)color);
+        }
+
+        public void LcdText(byte x, byte y, RFLcdFont font, string text)
+        {
+            Lcd(CmdLcdText, new[] { x, y, (byte)font }.Concat(Encoding.ASCII.GetBytes(text)).ToArray());
+        }
+
+        public void LcdTextBar(byte x1, byte y1, byte x2, RFLcdFont font, RFLcdAlign align, string text)
+        {
+            Lcd(CmdLcdTextBar, new[] { x1, y1, x2, (byte)font, (byte)align }.Concat(Encoding.ASCII.GetBytes(text)).ToArray());
+        }
+
+        /// <summary>To the first remote controller with a display.</summary>
+        void Lcd(byte command, params byte[] data)
+        {
+            byte device = First(RemoteControllers.Where(a => RFUtil.ByteToDeviceType(a) == RFDeviceType.RemoteControllerComplete).ToList(), "remote controller with display");
+            if (device != 0)
+                Send(device, command, data);
+        }
+
+        /// <summary>Queues the file for the device; its verdict goes to the log.</summary>
+        public void Programming(RFDeviceType type, byte id, byte[] data)
+        {
+            byte address = RFUtil.DeviceTypeAndIDtoByte(type, id);
+            if (data.Length == 0)
+            {
+                OnTest("Programming " + address + ": the file is empty");
+                return;
+            }
+            Send(address, CmdProgStart, BitConverter.GetBytes(data.Length));
+            for (int offset = 0; offset < data.Length; offset += 64)
+            {
+                byte[] packet = new byte[Math.Min(64, data.Length - offset) + 4];
+                BitConverter.GetBytes(offset).CopyTo(packet, 0);
+                Array.Copy(data, offset, packet, 4, packet.Length - 4);
+                Send(address, CmdProgData, packet);
+            }
+            Send(address, CmdProgEnd, BitConverter.GetBytes(data.Sum(b => b)));
         }
 
         /// <summary>The first device of the list, or 0 (logged) where the list is empty.</summary>
@@ -409,6 +495,9 @@ namespace PeTitan.Hardware.Drivers
                     break;
                 case CmdButton:
                     ButtonPressed?.Invoke(this, new ButtonPressedEventArgs((RFButton)data[0]));
+                    break;
+                case CmdProgEnd:
+                    OnTest("Programming " + address + ": " + (data[0] == 1 ? "length and checksum match" : "length or checksum does not match"));
                     break;
                 case CmdReading:
                     if (address == pedalDevice)

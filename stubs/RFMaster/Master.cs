@@ -6,8 +6,10 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace RFMaster
@@ -17,6 +19,8 @@ namespace RFMaster
         const byte StartByte = 0xA5;
         const byte CmdDevices = 0x01, CmdVersion = 0x02, CmdButton = 0x03, CmdAck = 0x06, CmdRefused = 0x15;
         const byte CmdMeasure = 0x10, CmdStop = 0x11, CmdMultiply = 0x12, CmdReading = 0x13;
+        const byte CmdLcdRefresh = 0x20, CmdLcdTextBar = 0x27, CmdProgStart = 0x30, CmdProgData = 0x31, CmdProgEnd = 0x32;
+        static readonly string[] Colours = { "white", "black" }, Aligns = { "left", "center", "right" };
         static readonly string[] Buttons = { "NotPressed", "Up", "Down", "Left", "Right", "OK", "Cancel", "Enter", "Power" };
         public const string Usage = "usage: button ADDRESS NAME | offline ADDRESS | online ADDRESS | raw ADDRESS VALUE";
 
@@ -25,6 +29,8 @@ namespace RFMaster
             public int Raw = 1000, Zero;
             public float Multiplier = 1;
             public Timer Timer;
+            public MemoryStream Image = new MemoryStream();
+            public int Length;
         }
 
 
@@ -125,7 +131,15 @@ namespace RFMaster
                     }
                     byte[] frame = received.Take(length).ToArray();
                     received.RemoveRange(0, length);
-                    Handle(frame[1], frame[2], frame[3], frame.Skip(5).Take(frame[4]).ToArray());
+                    try
+                    {
+                        Handle(frame[1], frame[2], frame[3], frame.Skip(5).Take(frame[4]).ToArray());
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        print(frame[1] + " command " + frame[2] + ": too few parameters");
+                        Write(frame[1], CmdRefused, frame[3], 2);
+                    }
                 }
             }
         }
@@ -157,6 +171,15 @@ namespace RFMaster
                         goto default;
                     Measure(address, command, data);
                     break;
+                case byte lcd when lcd >= CmdLcdRefresh && lcd <= CmdLcdTextBar:
+                    if (address >> 6 != 1)
+                        goto default;
+                    break;
+                case CmdProgStart:
+                case CmdProgData:
+                case CmdProgEnd:
+                    Program(address, command, id, data);
+                    break;
                 default:
                     Write(address, CmdRefused, id, 2);
                     return;
@@ -182,6 +205,30 @@ namespace RFMaster
                     int period = data[0] | data[1] << 8;
                     device.Timer = new Timer(_ => Reading(address), null, period, period);
                 }
+            }
+        }
+
+        void Program(byte address, byte command, byte id, byte[] data)
+        {
+            Device device = devices[address];
+            int number = BitConverter.ToInt32(data, 0);
+            if (command == CmdProgStart)
+            {
+                device.Image = new MemoryStream();
+                device.Length = number;
+            }
+            else if (command == CmdProgData)
+            {
+                device.Image.Position = number;
+                device.Image.Write(data, 4, data.Length - 4);
+            }
+            else
+            {
+                byte[] image = device.Image.ToArray();
+                int sum = image.Sum(b => b);
+                bool match = image.Length == device.Length && sum == number;
+                print(address + " programmed: " + image.Length + " bytes, checksum " + sum + (match ? ", length and checksum match" : ", length or checksum does not match"));
+                Write(address, CmdProgEnd, id, (byte)(match ? 1 : 0));
             }
         }
 
@@ -214,6 +261,31 @@ namespace RFMaster
                     return "measure stop";
                 case CmdMultiply:
                     return "multiplier " + BitConverter.ToSingle(data, 0);
+                case CmdProgStart:
+                    return "program " + BitConverter.ToInt32(data, 0) + " bytes";
+                case CmdProgData:
+                    return "program data at " + BitConverter.ToInt32(data, 0) + ", " + (data.Length - 4) + " bytes";
+                case CmdProgEnd:
+                    return "program end, checksum " + BitConverter.ToInt32(data, 0);
+                case byte lcd when lcd >= CmdLcdRefresh && lcd <= CmdLcdTextBar:
+                    string text = Encoding.ASCII.GetString(data.Skip(lcd == CmdLcdTextBar ? 5 : 3).ToArray());
+                    switch (lcd - CmdLcdRefresh)
+                    {
+                        case 2:
+                            return "pixel " + data[0] + "," + data[1] + " " + Colours[data[2]];
+                        case 3:
+                            return "line " + data[0] + "," + data[1] + "-" + data[2] + "," + data[3] + " " + Colours[data[4]] + (data[5] == 1 ? " refresh" : "");
+                        case 4:
+                            return "bar " + data[0] + "," + data[1] + "-" + data[2] + "," + data[3] + " " + Colours[data[4]] + " " + Colours[data[5]];
+                        case 5:
+                            return "rectangle " + data[0] + "," + data[1] + "-" + data[2] + "," + data[3] + " " + Colours[data[4]];
+                        case 6:
+                            return "text " + data[0] + "," + data[1] + " font " + data[2] + " \"" + text + "\"";
+                        case 7:
+                            return "textbar " + data[0] + "," + data[1] + "-" + data[2] + " font " + data[3] + " " + Aligns[data[4]] + " \"" + text + "\"";
+                        default:
+                            return lcd == CmdLcdRefresh ? "refresh" : "clear";
+                    }
                 default:
                     return "command " + command + " " + string.Join(" ", data);
             }
