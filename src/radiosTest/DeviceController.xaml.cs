@@ -70,7 +70,7 @@ namespace radiosTeszt
         {
             get
             {
-                if (DeviceType == RFDeviceType.PressureMeter)
+                if (DeviceType == RFDeviceType.AirPressureMeter)
                     return tbxPressureLoad.Text + tblBar.Text;
                 return tbxPedalLoad.Text + tblKg.Text;
             }
@@ -175,9 +175,9 @@ namespace radiosTeszt
                     dplNumber.Visibility = Visibility.Hidden;
                     imgMaster.Visibility = Visibility.Visible;
                     break;
-                case RFDeviceType.Remote:
-                case RFDeviceType.RemoteDisplay:
-                    if (DeviceType == RFDeviceType.Remote)
+                case RFDeviceType.RemoteController:
+                case RFDeviceType.RemoteControllerComplete:
+                    if (DeviceType == RFDeviceType.RemoteController)
                     {
                         tblType.Text = "Távirányító";
                         imgRemote.Visibility = Visibility.Visible;
@@ -192,7 +192,7 @@ namespace radiosTeszt
                     stpPedal.Visibility = dplFreq.Visibility = IsMeasuring ? Visibility.Visible : Visibility.Collapsed;
                     dplProgram.Visibility = IsMeasuring ? Visibility.Collapsed : Visibility.Visible;
                     break;
-                case RFDeviceType.PressureMeter:
+                case RFDeviceType.AirPressureMeter:
                     tblType.Text = "Nyomásmérő";
                     tblId.Text = DeviceID.ToString();
                     imgPressure.Visibility = Visibility.Visible;

@@ -301,6 +301,10 @@ namespace radiosTeszt
         }
         private void NewDev_PressureOnOff(object sender, EventArgs e)
         {
+            if (drv.IsAirPressureEnabled)
+                drv.DisableAirPressure();
+            else
+                drv.EnableAirPressure();
         }
 
         private void NewDev_ProgramFlash(object sender, EventArgs e)
