@@ -55,7 +55,7 @@ namespace PeTitan.Hardware.Drivers
         const byte CmdMeasure = 0x10, CmdStop = 0x11, CmdMultiply = 0x12, CmdReading = 0x13;
         const byte CmdLcdRefresh = 0x20, CmdLcdClear = 0x21, CmdLcdPixel = 0x22, CmdLcdLine = 0x23, CmdLcdBar = 0x24, CmdLcdRectangle = 0x25, CmdLcdText = 0x26, CmdLcdTextBar = 0x27;
         const byte CmdProgStart = 0x30, CmdProgData = 0x31, CmdProgEnd = 0x32;
-        const int AnswerTimeout = 200, Tries = 3, PollInterval = 250, SearchTimeout = 1000;
+        const int AnswerTimeout = 300, Tries = 3, PollInterval = 250, SearchTimeout = 1000;
 
         class Packet
         {
@@ -354,7 +354,7 @@ namespace PeTitan.Hardware.Drivers
                 OnTest("Port " + name + " opened");
                 lastPoll = Environment.TickCount - PollInterval;
                 int start = Environment.TickCount;
-                while (running && !MasterPresent && Environment.TickCount - start < SearchTimeout)
+                while (running && port != null && !MasterPresent && Environment.TickCount - start < SearchTimeout)
                     Step();
                 if (MasterPresent)
                 {
@@ -382,9 +382,9 @@ namespace PeTitan.Hardware.Drivers
                 current = null;
                 received.Clear();
             }
-            masterPresent = false;
             pedalDevice = airDevice = 0;
             Publish(new List<byte>(), new List<byte>());
+            masterPresent = false;
         }
 
         void Step()
@@ -412,10 +412,9 @@ namespace PeTitan.Hardware.Drivers
                     else
                     {
                         OnTest("Packet " + current.ID + " to " + current.Address + " dropped: no answer");
-                        current = null;
                         if (MasterPresent)
                             OnTest("Master lost");
-                        masterPresent = false;
+                        Close();
                     }
                 }
                 if (current == null && queue.Count > 0)

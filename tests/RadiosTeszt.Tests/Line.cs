@@ -34,7 +34,7 @@ namespace RadiosTeszt.Tests
 
         public string[] Log { get { lock (log) return log.ToArray(); } }
 
-        public static bool Wait(Func<bool> condition, int milliseconds = 5000)
+        public static bool Wait(Func<bool> condition, int milliseconds = 10000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())

@@ -30,6 +30,22 @@ namespace RadiosTeszt.Tests
         }
 
         [Fact]
+        public void SilentMasterIsLostAndFoundAgain()
+        {
+            using (Line line = new Line(5))
+            {
+                line.Master.Stop();
+                Assert.True(Line.Wait(() => !line.Driver.MasterPresent));
+                Assert.True(line.Logs("dropped: no answer"));
+                Assert.True(line.Logs("Master lost"));
+                Assert.Empty(line.Driver.RemoteControllers);
+
+                line.Master.Start();
+                Assert.True(Line.Wait(() => line.Driver.RemoteControllers.Count == 1));
+            }
+        }
+
+        [Fact]
         public void ButtonPressRaisesButtonPressed()
         {
             using (Line line = new Line(5))
