@@ -151,13 +151,7 @@ namespace PeTitan.Hardware.Drivers
         /// <summary>The first of RemoteControllers measures.</summary>
         public void EnablePedalPower()
         {
-            byte device = First(RemoteControllers, "remote controller");
-            if (device == 0)
-                return;
-            DisableAirPressure();
-            DisablePedalPower();
-            pedalDevice = device;
-            Send(device, CmdMeasure, new[] { (byte)MeasureFrequencySetting, (byte)(MeasureFrequencySetting >> 8) });
+            pedalDevice = StartMeasure(RemoteControllers, "remote controller");
         }
 
         public void DisablePedalPower()
@@ -170,13 +164,7 @@ namespace PeTitan.Hardware.Drivers
         /// <summary>The first of AirPressureMeters measures.</summary>
         public void EnableAirPressure()
         {
-            byte device = First(AirPressureMeters, "air pressure meter");
-            if (device == 0)
-                return;
-            DisablePedalPower();
-            DisableAirPressure();
-            airDevice = device;
-            Send(device, CmdMeasure, new[] { (byte)MeasureFrequencySetting, (byte)(MeasureFrequencySetting >> 8) });
+            airDevice = StartMeasure(AirPressureMeters, "air pressure meter");
         }
 
         public void DisableAirPressure()
@@ -184,6 +172,19 @@ namespace PeTitan.Hardware.Drivers
             if (airDevice != 0)
                 Send(airDevice, CmdStop);
             airDevice = 0;
+        }
+
+        /// <summary>Stops the measurement running and starts one on the first device of the list: its address, or 0 where none is on line.</summary>
+        byte StartMeasure(List<byte> devices, string what)
+        {
+            byte device = First(devices, what);
+            if (device != 0)
+            {
+                DisablePedalPower();
+                DisableAirPressure();
+                Send(device, CmdMeasure, new[] { (byte)MeasureFrequencySetting, (byte)(MeasureFrequencySetting >> 8) });
+            }
+            return device;
         }
 
         public void SetPedalPowerMultiplier(float multiplier)

@@ -33,7 +33,6 @@ namespace RFMaster
             public int Length;
         }
 
-
         readonly SerialPort port;
         readonly List<byte> installed;
         readonly HashSet<byte> offline = new HashSet<byte>();
@@ -135,7 +134,7 @@ namespace RFMaster
                     {
                         Handle(frame[1], frame[2], frame[3], frame.Skip(5).Take(frame[4]).ToArray());
                     }
-                    catch (IndexOutOfRangeException)
+                    catch (Exception)
                     {
                         print(frame[1] + " command " + frame[2] + ": too few parameters");
                         Write(frame[1], CmdRefused, frame[3], 2);
@@ -242,7 +241,7 @@ namespace RFMaster
                     device.Timer?.Dispose();
                     device.Timer = null;
                 }
-                else if (device.Timer != null)
+                else if (device.Timer != null && running)
                     Write(address, CmdReading, 0, BitConverter.GetBytes(device.Raw).Concat(BitConverter.GetBytes(device.Zero)).Concat(BitConverter.GetBytes(device.Multiplier)).ToArray());
             }
         }
