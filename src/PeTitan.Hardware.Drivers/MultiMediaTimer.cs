@@ -8,7 +8,7 @@ namespace PeTitan.Hardware.Drivers
     public class MultiMediaTimer
     {
         readonly object sync = new object();
-        Thread thread;
+        volatile Thread thread;
         volatile bool running;
 
         public int Period { get; set; } = 10;
@@ -44,7 +44,7 @@ namespace PeTitan.Hardware.Drivers
         {
             Stopwatch watch = Stopwatch.StartNew();
             long next = Period;
-            while (running)
+            while (running && thread == Thread.CurrentThread)
             {
                 long wait = next - watch.ElapsedMilliseconds;
                 if (wait > 0)

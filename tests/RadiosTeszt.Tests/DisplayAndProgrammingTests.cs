@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using PeTitan.Hardware.Drivers;
@@ -48,6 +49,24 @@ namespace RadiosTeszt.Tests
             Assert.True(Line.Wait(() => ticks >= stopped + 5, 2000));
             timer.Stop();
             timer.Stop();
+
+            bool restarted = false;
+            ConcurrentDictionary<int, bool> tickThreads = new ConcurrentDictionary<int, bool>();
+            timer.Tick += (s, e) =>
+            {
+                if (restarted)
+                    tickThreads[Thread.CurrentThread.ManagedThreadId] = true;
+                else
+                {
+                    restarted = true;
+                    timer.Stop();
+                    timer.Start();
+                }
+            };
+            timer.Start();
+            Assert.True(Line.Wait(() => ticks >= stopped + 15, 2000));
+            timer.Stop();
+            Assert.Single(tickThreads);
         }
 
         [Fact]
