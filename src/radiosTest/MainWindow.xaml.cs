@@ -448,13 +448,25 @@ namespace radiosTeszt
 
         private void rbPedal_Checked(object sender, RoutedEventArgs e)
         {
-            drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+            try
+            {
+                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+            }
+            catch
+            {
+            }
             drv.EnablePedalPower();
         }
 
         private void rbAir_Checked(object sender, RoutedEventArgs e)
         {
-            drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+            try
+            {
+                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+            }
+            catch
+            {
+            }
             drv.EnableAirPressure();
         }
 
