@@ -56,6 +56,7 @@ namespace PeTitan.Hardware.Drivers
             }
         }
 
+        /// <summary>The ID the windows keep for a device is its whole address byte, the one the device lists hold.</summary>
         public static byte ByteToID(byte address)
         {
             return address;
