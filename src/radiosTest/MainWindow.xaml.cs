@@ -90,7 +90,7 @@ namespace radiosTeszt
                 speedTestY = 0;
                 try
                 {
-                    speedTestTimer.Period = Convert.ToInt32(Math.Round((Convert.ToDouble(1000) / Convert.ToDouble(tbInterval.Text))));
+                    speedTestTimer.Period = Convert.ToInt32(Math.Round(1000.0 / Convert.ToDouble(tbInterval.Text)));
                 }
                 catch
                 {
@@ -110,7 +110,7 @@ namespace radiosTeszt
             if (speedTestY < 32)
                 drv.LcdLine(20, (byte)(speedTestY * 2), 100, (byte)(speedTestY * 2), RFLcdColor.Black, true);
             else
-                drv.LcdLine(20, (byte)((speedTestY - (byte)32) * 2), 100, (byte)((speedTestY - (byte)32) * 2), RFLcdColor.White, true);
+                drv.LcdLine(20, (byte)((speedTestY - 32) * 2), 100, (byte)((speedTestY - 32) * 2), RFLcdColor.White, true);
             if (++speedTestY == 64)
                 speedTestY = 0;
         }
@@ -227,11 +227,11 @@ namespace radiosTeszt
                     }
                     deviceList += "Owned devices:\r\n";
                     foreach (byte dev in drv.RemoteControllers)
-                        deviceList += "Remote controller (sn: " + ((dev)) + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
+                        deviceList += "Remote controller (sn: " + dev + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
                     foreach (byte dev in drv.AirPressureMeters)
-                        deviceList += "Airpressure meter (sn: " + ((dev)) + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
+                        deviceList += "Airpressure meter (sn: " + dev + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
                     foreach (byte dev in drv.UnknownDevices)
-                        deviceList += "Unknown device (sn: " + (dev) + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
+                        deviceList += "Unknown device (sn: " + dev + " - 0x" + BitConverter.ToString(new byte[] { dev }) + ", ver: " + drv.GetSoftwareVersion(dev) + ", packets waiting: " + drv.GetWaitingPackets(dev) + ").\r\n";
                     deviceList += "\r\n";
                 }
                 deviceList += string.Format("Measure frequency: {0}", drv.MeasureFrequency) + "\r\n";
@@ -450,7 +450,7 @@ namespace radiosTeszt
         {
             try
             {
-                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(1000.0 / Convert.ToDouble(tbMeasureFrequency.Text)));
             }
             catch
             {
@@ -462,7 +462,7 @@ namespace radiosTeszt
         {
             try
             {
-                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(Convert.ToDouble(1000) / Convert.ToDouble(tbMeasureFrequency.Text)));
+                drv.MeasureFrequencySetting = Convert.ToUInt32(Math.Round(1000.0 / Convert.ToDouble(tbMeasureFrequency.Text)));
             }
             catch
             {
