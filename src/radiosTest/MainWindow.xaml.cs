@@ -352,7 +352,7 @@ namespace radiosTeszt
             userLevel = PasswordWindow.GetUserLevel();
             if (userLevel == UserLevel.Guest)
                 userLevel = oldUserLevel;
-            if ((int)userLevel > 10)
+            if (userLevel > UserLevel.Guest)
                 btnAdmin.IsEnabled = true;
             
             SetupVisuals();
@@ -477,7 +477,7 @@ namespace radiosTeszt
 
         private void SetupVisuals()
         {
-            if ((int)userLevel < 30)
+            if (userLevel < UserLevel.Admin)
             {
                 btnAdmin.IsEnabled = false;
                 if (grdAdmin.Visibility == System.Windows.Visibility.Visible)
