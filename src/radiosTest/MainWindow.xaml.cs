@@ -360,7 +360,7 @@ namespace radiosTeszt
 
         private void btnAdmin_Click(object sender, RoutedEventArgs e)
         {
-            if (grdAdmin.Visibility == System.Windows.Visibility.Visible)
+            if (grdAdmin.Visibility == Visibility.Visible)
             {
                 grdLog.Visibility = Visibility.Hidden;
                 grdAdmin.Visibility = Visibility.Hidden;
@@ -480,7 +480,7 @@ namespace radiosTeszt
             if (userLevel < UserLevel.Admin)
             {
                 btnAdmin.IsEnabled = false;
-                if (grdAdmin.Visibility == System.Windows.Visibility.Visible)
+                if (grdAdmin.Visibility == Visibility.Visible)
                     btnAdmin_Click(this, null);
             }
             else
@@ -496,7 +496,7 @@ namespace radiosTeszt
 
             new Thread(() =>
             {
-                System.Threading.Thread.CurrentThread.IsBackground = true;
+                Thread.CurrentThread.IsBackground = true;
                 List<String> ports = SerialPort.GetPortNames().OrderBy(x => x).ToList();
 
                 for (int i = 0; i < ports.Count; i++)
