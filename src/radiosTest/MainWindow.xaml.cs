@@ -23,7 +23,7 @@ namespace radiosTeszt
         MultiMediaTimer speedTestTimer = null;
         byte speedTestY = 0;
         List<string> logLines = new List<string>();
-        int tbButtonsUpdated = 0;
+        int buttonsUpdated = 0;
         int fastDataCounter = 0;
         double g = 9.80665;
 
@@ -130,7 +130,7 @@ namespace radiosTeszt
             {
                 if (itcDevices.Items.Count > 1 && ((itcDevices.Items[1] as DeviceController).DeviceType == RFDeviceType.RemoteController || (itcDevices.Items[1] as DeviceController).DeviceType == RFDeviceType.RemoteControllerComplete))
                     (itcDevices.Items[1] as DeviceController).SetButton(e.ButtonPressed);
-                tbButtonsUpdated = Environment.TickCount;
+                buttonsUpdated = Environment.TickCount;
             };
             Context.Post(handler, e);
         }
@@ -238,11 +238,11 @@ namespace radiosTeszt
                 deviceList += string.Format("Pedal power value: {0:000}     Raw: {1:0000}     Zero: {2:0000}     Multiplier: {3:F4}", drv.PedalPower, drv.PedalPowerRaw, drv.PedalPowerOffset, drv.PedalPowerMultiplier) + "\r\n";
                 deviceList += string.Format("Air pressure value: {0:F2}     Raw: {1:0000}     Zero: {2:0000}     Multiplier: {3:F4}", drv.AirPressure, drv.AirPressureRaw, drv.AirPressureOffset, drv.AirPressureMultiplier);
                 tbDevices.Text = deviceList;
-                if (tbButtonsUpdated + 500 < Environment.TickCount)
+                if (buttonsUpdated + 500 < Environment.TickCount)
                 {
                     if (itcDevices.Items.Count > 1 && ((itcDevices.Items[1] as DeviceController).DeviceType == RFDeviceType.RemoteController || (itcDevices.Items[1] as DeviceController).DeviceType == RFDeviceType.RemoteControllerComplete))
                         (itcDevices.Items[1] as DeviceController).SetButton(RFButton.NotPressed);
-                    tbButtonsUpdated = Environment.TickCount;
+                    buttonsUpdated = Environment.TickCount;
                 }
             };
             Context.Post(handler, e);
