@@ -9,7 +9,6 @@ namespace PeTitan.Hardware.Drivers
     {
         readonly object sync = new object();
         volatile Thread thread;
-        volatile bool running;
 
         public int Period { get; set; } = 10;
 
@@ -19,9 +18,8 @@ namespace PeTitan.Hardware.Drivers
         {
             lock (sync)
             {
-                if (running)
+                if (thread != null)
                     return;
-                running = true;
                 thread = new Thread(Run) { IsBackground = true, Name = "MultiMediaTimer" };
                 thread.Start();
             }
@@ -32,7 +30,6 @@ namespace PeTitan.Hardware.Drivers
             Thread t;
             lock (sync)
             {
-                running = false;
                 t = thread;
                 thread = null;
             }
@@ -44,7 +41,7 @@ namespace PeTitan.Hardware.Drivers
         {
             Stopwatch watch = Stopwatch.StartNew();
             long next = Period;
-            while (running && thread == Thread.CurrentThread)
+            while (thread == Thread.CurrentThread)
             {
                 long wait = next - watch.ElapsedMilliseconds;
                 if (wait > 0)
